@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -18,7 +19,7 @@ namespace SupportApp
 
         private const string ApiKey = "YOUR_API_KEY";
 
-        private const string BaseUrl = "https://helpdesk.example/api/v1/";
+        private static readonly string BaseUrl = ConfigurationManager.AppSettings["ApiBaseUrl"];
 
         /// <summary>
         /// Headers are set once here, because DefaultRequestHeaders must not change while requests
@@ -73,7 +74,7 @@ namespace SupportApp
             }
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             StringContent content = new StringContent(serializer.Serialize(payload), Encoding.UTF8, "application/json");
-            HttpResponseMessage response = await _client.PostAsync("https://helpdesk.example/api/v1/tickets/", content);
+            HttpResponseMessage response = await _client.PostAsync(BaseUrl + "tickets/", content);
             if (!response.IsSuccessStatusCode)
             {
                 string errorBody = await response.Content.ReadAsStringAsync();
@@ -85,7 +86,7 @@ namespace SupportApp
         {
             // Asks for at most 1000 records, so anything beyond is not fetched. GetStringAsync
             // throws on a non-success status.
-            string result = await _client.GetStringAsync("https://helpdesk.example/api/v1/organizations/?limit=1000");
+            string result = await _client.GetStringAsync(BaseUrl + "organizations/?limit=1000");
             // Raises the limit to 10485760 characters, because the serializer's default of 2097152
             // can be exceeded by large lists.
             object parsed = new JavaScriptSerializer
@@ -109,7 +110,7 @@ namespace SupportApp
 
         public static async Task<IEnumerable> GetObjectsAsync()
         {
-            string result = await _client.GetStringAsync("https://helpdesk.example/api/v1/objects/?limit=1000");
+            string result = await _client.GetStringAsync(BaseUrl + "objects/?limit=1000");
             object parsed = new JavaScriptSerializer
             {
                 MaxJsonLength = 10485760
@@ -143,7 +144,7 @@ namespace SupportApp
                 }
             };
             JavaScriptSerializer js = new JavaScriptSerializer();
-            HttpRequestMessage request = new HttpRequestMessage(new HttpMethod("PATCH"), "https://helpdesk.example/api/v1/devices/by-external-id/" + externalId + "/status/")
+            HttpRequestMessage request = new HttpRequestMessage(new HttpMethod("PATCH"), BaseUrl + "devices/by-external-id/" + externalId + "/status/")
             {
                 Content = new StringContent(js.Serialize(dict), Encoding.UTF8, "application/json")
             };
@@ -213,7 +214,7 @@ namespace SupportApp
             };
             JavaScriptSerializer js = new JavaScriptSerializer();
             StringContent content = new StringContent(js.Serialize(dict), Encoding.UTF8, "application/json");
-            HttpResponseMessage response = await _client.PostAsync("https://helpdesk.example/api/v1/devices/", content);
+            HttpResponseMessage response = await _client.PostAsync(BaseUrl + "devices/", content);
             if (!response.IsSuccessStatusCode)
             {
                 throw new Exception($"Ошибка регистрации: {response.StatusCode}");

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -33,7 +34,7 @@ namespace SupportApp
                     {
                         // Waits up to 3000 ms. On a timeout, Status is not Success, so IsSuccess
                         // is false and RoundtripTime is 0.
-                        PingReply reply = ping.Send("8.8.8.8", 3000);
+                        PingReply reply = ping.Send(ConfigurationManager.AppSettings["PingHost"], 3000);
                         return new TestResult
                         {
                             IsSuccess = (reply.Status == IPStatus.Success),
@@ -64,7 +65,7 @@ namespace SupportApp
                 // Timing starts before the request, so connection setup and headers count against
                 // the speed.
                 Stopwatch stopwatch = Stopwatch.StartNew();
-                HttpResponseMessage response = await httpClient.GetAsync("https://speedtest.selectel.ru/10MB");
+                HttpResponseMessage response = await httpClient.GetAsync(ConfigurationManager.AppSettings["SpeedTestUrl"]);
                 if (!response.IsSuccessStatusCode)
                 {
                     return (speedMbps: 0.0, error: $"HTTP Error: {response.StatusCode}");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -291,7 +292,7 @@ namespace SupportApp
             {
                 string apiToken = @"YOUR_API_KEY";
                 // Добавляем случайный параметр ?t= (timestamp), чтобы гарантированно обойти локальный браузерный кэш при запросе API
-                string url = $"https://work.support.example/api/v1/settings/windows_app_version/?t={DateTime.Now.Ticks}";
+                string url = $"{ConfigurationManager.AppSettings["UpdateUrl"]}?t={DateTime.Now.Ticks}";
 
                 using (HttpClient client = new HttpClient())
                 {
