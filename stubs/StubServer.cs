@@ -23,7 +23,10 @@ namespace SupportApp.Stubs
 
         private readonly string _folder = AppDomain.CurrentDomain.BaseDirectory;
 
-        private readonly Dictionary<string, List<Dictionary<string, object>>> _store;
+        /// <summary>
+        /// The tickets and devices taken, kept in store.json.
+        /// </summary>
+        public Dictionary<string, List<Dictionary<string, object>>> Store { get; }
 
         /// <summary>
         /// The records of data.json: organizations, objects, and the version, link and file of the update.
@@ -35,7 +38,7 @@ namespace SupportApp.Stubs
         public StubServer()
         {
             Data = (Dictionary<string, object>)_js.DeserializeObject(File.ReadAllText(Path.Combine(_folder, "data.json")));
-            _store = File.Exists(StorePath)
+            Store = File.Exists(StorePath)
                 ? _js.Deserialize<Dictionary<string, List<Dictionary<string, object>>>>(File.ReadAllText(StorePath))
                 : new Dictionary<string, List<Dictionary<string, object>>> { { "tickets", new List<Dictionary<string, object>>() }, { "devices", new List<Dictionary<string, object>>() } };
         }
@@ -90,7 +93,7 @@ namespace SupportApp.Stubs
             }
 
             string route = request.HttpMethod + " " + path.Substring("/api/v1/".Length);
-            lock (_store)
+            lock (Store)
             {
                 if (route == "POST tickets/")
                 {
@@ -114,7 +117,7 @@ namespace SupportApp.Stubs
                 else if (route.StartsWith("PATCH devices/by-external-id/") && route.EndsWith("/status/"))
                 {
                     string externalId = Uri.UnescapeDataString(path.Split('/')[5]);
-                    var device = _store["devices"].LastOrDefault(d => Equals(d["external_id"], externalId));
+                    var device = Store["devices"].LastOrDefault(d => Equals(d["external_id"], externalId));
                     if (device == null)
                     {
                         SendJson(context, 404, new { detail = "Не найдено." });
@@ -123,7 +126,7 @@ namespace SupportApp.Stubs
                     var update = _js.Deserialize<Dictionary<string, object>>(body);
                     device["status"] = update["status"];
                     device["ip_address"] = update["ip_address"];
-                    File.WriteAllText(StorePath, _js.Serialize(_store));
+                    File.WriteAllText(StorePath, _js.Serialize(Store));
                     SendJson(context, 200, device);
                 }
                 else if (route == "GET settings/windows_app_version/")
@@ -142,9 +145,9 @@ namespace SupportApp.Stubs
         /// </summary>
         private Dictionary<string, object> Add(string kind, Dictionary<string, object> record)
         {
-            record["id"] = _store[kind].Count + 1;
-            _store[kind].Add(record);
-            File.WriteAllText(StorePath, _js.Serialize(_store));
+            record["id"] = Store[kind].Count + 1;
+            Store[kind].Add(record);
+            File.WriteAllText(StorePath, _js.Serialize(Store));
             return record;
         }
 
