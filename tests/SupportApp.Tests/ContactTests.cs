@@ -40,10 +40,10 @@ namespace SupportApp.Tests
                 ((TabControl)list.Parent.Parent).SelectedTab = (TabPage)list.Parent;
                 Click(window, "Добавить", "ИТ-отдел", "100", "9-18");
                 Click(window, "Добавить", "Бухгалтерия", "200", "");
-                list.Items[0].Selected = true;
-                Click(window, "Изменить", null, "101", null);
                 list.Items[1].Selected = true;
                 Click(window, "Удалить", null, null, null);
+                list.Items[0].Selected = true;
+                Click(window, "Изменить", null, "101", null);
             }
             using (var window = new MainForm(null))
             {

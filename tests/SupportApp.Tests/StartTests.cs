@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -19,6 +20,20 @@ namespace SupportApp.Tests
             Assert.False(AutoStartManager.IsAutoStartEnabled());
             AutoStartManager.DisableAutoStart();
             Assert.False(AutoStartManager.IsAutoStartEnabled());
+        }
+
+        [Fact]
+        public void MainWindowShowsTheComputersDetails()
+        {
+            using (var window = new MainForm(null))
+            {
+                var texts = Dialogs.Descendants(window).Select(c => c.Text).ToList();
+                Assert.Contains("Имя компьютера: " + Environment.MachineName, texts);
+                Assert.Contains("IP-адрес: " + SystemInfoProvider.GetLocalIpAddress(), texts);
+                Assert.Contains("DNS: " + SystemInfoProvider.GetDnsAddresses(), texts);
+                Assert.Contains("MAC: " + SystemInfoProvider.GetMacAddress(), texts);
+                Assert.Contains(texts, t => t.StartsWith("Пользователь: " + Environment.UserName + Environment.NewLine));
+            }
         }
 
         [Fact]
