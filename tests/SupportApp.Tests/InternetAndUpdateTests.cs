@@ -44,6 +44,7 @@ namespace SupportApp.Tests
             finally
             {
                 AppDomain.Unload(domain);
+                File.Delete(config);
             }
         }
 
