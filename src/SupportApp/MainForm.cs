@@ -35,11 +35,11 @@ namespace SupportApp
 
         private System.Windows.Forms.Label lblDeviceStatus;
 
-        private List<Dictionary<string, object>> _organizations = new List<Dictionary<string, object>>();
+        private List<Dictionary<string, object>> _organizations;
 
-        private List<Dictionary<string, object>> _objects = new List<Dictionary<string, object>>();
+        private List<Dictionary<string, object>> _objects;
 
-        private List<Dictionary<string, object>> _shownObjects = new List<Dictionary<string, object>>();
+        private List<Dictionary<string, object>> _shownObjects;
 
         private int? _deviceId;
 
